@@ -813,7 +813,7 @@ namespace SupremaServer
                             {
                                 // Header i is read at offset i × SizeOf(BEUserHdr) from the start
                                 // of the buffer.
-                                readed[i] = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(tmpUserHdrEx1.ToInt32() + (i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)))), typeof(BSSDK.BEUserHdr));
+                                readed[i] = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(tmpUserHdrEx1.ToInt64() + (i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)))), typeof(BSSDK.BEUserHdr));
 
                                 if (getFingerPrints)
                                 {
@@ -1054,20 +1054,15 @@ namespace SupremaServer
         }
 
         /// <summary>
-        /// Always returns an empty string. The structure read here is never filled from the device,
-        /// and the ip argument is not used.
+        /// Returns the firmware text that ReadSystemInfo reads for the device, without its zero
+        /// padding, or an empty string where ReadSystemInfo gives one.
         /// </summary>
         public string FirmwareVersion(string ip)
         {
             try
             {
-                string sl = string.Empty;
-
-                IntPtr tmpSysInfoConfig = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(BSSDK.BSSysInfoConfig)));
-                BSSDK.BSSysInfoConfig sysInf = new BSSDK.BSSysInfoConfig();
-                sysInf = (BSSDK.BSSysInfoConfig)Marshal.PtrToStructure(tmpSysInfoConfig, typeof(BSSDK.BSSysInfoConfig));
-                Marshal.FreeHGlobal(tmpSysInfoConfig);
-                return sl;
+                string sl = ReadSystemInfo(ip);
+                return sl.Substring(sl.LastIndexOf(';') + 1).Replace("\0", string.Empty);
             }
             catch (Exception ex)
             {
@@ -1120,7 +1115,7 @@ namespace SupremaServer
 
                 do
                 {
-                    IntPtr tmpLogIndex = new IntPtr(tmpLogRecord.ToInt32() + (oldEventLogIdx * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))));
+                    IntPtr tmpLogIndex = new IntPtr(tmpLogRecord.ToInt64() + (oldEventLogIdx * Marshal.SizeOf(typeof(BSSDK.BSLogRecord))));
 
                     // The first read uses BS_ReadLog, and every later chunk continues with
                     // BS_ReadNextLog.
@@ -1146,7 +1141,7 @@ namespace SupremaServer
 
                 for (int i = 0; i < oldEventLogIdx; ++i)
                 {
-                    BSSDK.BSLogRecord record = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(tmpLogRecord.ToInt32() + (i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord)))), typeof(BSSDK.BSLogRecord));
+                    BSSDK.BSLogRecord record = (BSSDK.BSLogRecord)Marshal.PtrToStructure(new IntPtr(tmpLogRecord.ToInt64() + (i * Marshal.SizeOf(typeof(BSSDK.BSLogRecord)))), typeof(BSSDK.BSLogRecord));
                     // Only user IDs from 1 to 0x7FFFFFFE are kept. An eventTime of -1 is also
                     // dropped below.
                     if (record.userID > 0 && record.userID < 0x7FFFFFFF)
@@ -1849,11 +1844,11 @@ namespace SupremaServer
                         sl += m_ConfigBST.useServer.ToString() + ";";
                         sl += m_ConfigBST.syncTimeWithServer.ToString() + ";";
 
-                        sl += m_ConfigBST.ipAddr.ToString() + ";";
-                        sl += m_ConfigBST.gateway.ToString() + ";";
-                        sl += m_ConfigBST.subnetMask.ToString() + ";";
+                        sl += System.Text.Encoding.ASCII.GetString(m_ConfigBST.ipAddr).Replace("\0", string.Empty) + ";";
+                        sl += System.Text.Encoding.ASCII.GetString(m_ConfigBST.gateway).Replace("\0", string.Empty) + ";";
+                        sl += System.Text.Encoding.ASCII.GetString(m_ConfigBST.subnetMask).Replace("\0", string.Empty) + ";";
 
-                        sl += m_ConfigBST.serverIP.ToString() + ";";
+                        sl += System.Text.Encoding.ASCII.GetString(m_ConfigBST.serverIP).Replace("\0", string.Empty) + ";";
                         sl += m_ConfigBST.port.ToString() + ";";
                         sl += m_ConfigBST.serverPort.ToString();
                         return sl;
@@ -1963,17 +1958,21 @@ namespace SupremaServer
                         m_ConfigBST.syncTimeWithServer = syncTime;
 
                         // On this device family, addresses are stored as ASCII text in byte
-                        // arrays, so the strings are copied in as they are.
+                        // arrays, so each field is cleared and the string copied in.
                         byte[] tmp = Encoding.ASCII.GetBytes(ipAddress);
+                        Array.Clear(m_ConfigBST.ipAddr);
                         System.Buffer.BlockCopy(tmp, 0, m_ConfigBST.ipAddr, 0, tmp.Length);
 
                         tmp = Encoding.ASCII.GetBytes(gateway);
+                        Array.Clear(m_ConfigBST.gateway);
                         System.Buffer.BlockCopy(tmp, 0, m_ConfigBST.gateway, 0, tmp.Length);
 
                         tmp = Encoding.ASCII.GetBytes(subnetMask);
+                        Array.Clear(m_ConfigBST.subnetMask);
                         System.Buffer.BlockCopy(tmp, 0, m_ConfigBST.subnetMask, 0, tmp.Length);
 
                         tmp = Encoding.ASCII.GetBytes(serverIP);
+                        Array.Clear(m_ConfigBST.serverIP);
                         System.Buffer.BlockCopy(tmp, 0, m_ConfigBST.serverIP, 0, tmp.Length);
 
                         // The single port argument goes to serverPort when useServer is true, and

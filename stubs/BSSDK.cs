@@ -936,7 +936,7 @@ namespace SupremaServer
             readonly byte[] macAddr;
             readonly string firmware;
             readonly string serverIp;
-            readonly TcpClient client;
+            readonly Socket socket;
             readonly StreamWriter writer;
 
             public readonly SortedDictionary<uint, User> users = new SortedDictionary<uint, User>();
@@ -964,9 +964,9 @@ namespace SupremaServer
                     throw new FormatException();
                 }
                 firmware = words[3];
-                this.client = client;
-                ip = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
-                serverIp = ((IPEndPoint)client.Client.LocalEndPoint).Address.ToString();
+                socket = client.Client;
+                ip = ((IPEndPoint)socket.RemoteEndPoint).Address.ToString();
+                serverIp = ((IPEndPoint)socket.LocalEndPoint).Address.ToString();
                 writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
             }
 
@@ -996,7 +996,7 @@ namespace SupremaServer
             {
                 try
                 {
-                    client.Client.Shutdown(SocketShutdown.Both);
+                    socket.Shutdown(SocketShutdown.Both);
                 }
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
                 {

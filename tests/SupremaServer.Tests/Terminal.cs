@@ -8,7 +8,8 @@ using Xunit;
 namespace SupremaServer.Tests
 {
     /// <summary>
-    /// A terminal played over TCP from its own loopback address 127.0.0.host.
+    /// A terminal played over TCP from its own loopback address 127.0.0.host. It is connected
+    /// once it has the time line that the server sends to each new terminal.
     /// </summary>
     class Terminal : IDisposable
     {
@@ -26,6 +27,7 @@ namespace SupremaServer.Tests
             reader = new StreamReader(client.GetStream());
             writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\n" };
             Send(deviceID + " " + deviceType + " 00:17:FC:01:02:03 1.8");
+            Expect("time ");
         }
 
         public void Send(string line)
