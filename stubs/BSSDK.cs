@@ -542,7 +542,6 @@ namespace SupremaServer
                 return BS_ERROR;
             }
             User user = new User();
-            user.numOfFinger = numOfFinger;
             user.header = new byte[headerSize];
             Marshal.Copy(userHdr, user.header, 0, headerSize);
             user.templates = new byte[numOfFinger * TEMPLATE_SIZE * 2];
@@ -615,7 +614,7 @@ namespace SupremaServer
             lock (device)
             {
                 numOfUser = device.users.Count;
-                numOfTemplate = device.users.Values.Sum(user => user.numOfFinger);
+                numOfTemplate = device.users.Values.Sum(user => user.templates.Length / (TEMPLATE_SIZE * 2));
             }
             return BS_SUCCESS;
         }
@@ -918,7 +917,6 @@ namespace SupremaServer
 
         class User
         {
-            public ushort numOfFinger;
             public byte[] header;
             public byte[] templates;
         }
