@@ -69,11 +69,6 @@ namespace SupremaServer
         /// </summary>
         private Dictionary<string, DevicesValues> devicesConnected = new Dictionary<string, DevicesValues>();
 
-        /// <summary>
-        /// Holds the handle of the door that is waiting to be relocked. A value of -1 means no
-        /// relock is pending.
-        /// </summary>
-        private int _handleTimer = -1;
         public bool startServer = false;
         #endregion
         public SupremaServer()
@@ -315,26 +310,25 @@ namespace SupremaServer
                         // The image bytes start right after the header, at offset
                         // SizeOf(BSImageLogHdr).
                         Marshal.Copy(newImageData, Marshal.SizeOf(typeof(BSSDK.BSImageLogHdr)), imagedata, (int)header.imageSize);
+                        byte[] iD = new byte[header.imageSize];
+                        Marshal.Copy(imagedata, iD, 0, (int)header.imageSize);
+                        Marshal.FreeHGlobal(ptr);
+                        Marshal.FreeHGlobal(imagedata);
 
                         // The file name is deviceID_eventType_eventTime.jpg. With
                         // FileMode.CreateNew, a second image with the same three values throws
-                        // IOException, which the catch below swallows.
+                        // IOException, which the catch below logs.
                         string fileName = "c:\\temp\\";
                         fileName += header.deviceID.ToString() + "_";
                         fileName += header.eventType.ToString() + "_";
                         fileName += header.eventTime.ToString() + ".jpg";
-                        FileStream fw = new FileStream(fileName, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                        byte[] iD = new byte[header.imageSize];
-                        Marshal.Copy(imagedata, iD, 0, (int)header.imageSize);
+                        using FileStream fw = new FileStream(fileName, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                         fw.Write(iD, 0, (int)header.imageSize);
                         fw.Close();
-
-                        Marshal.FreeHGlobal(ptr);
-                        Marshal.FreeHGlobal(imagedata);
                     }
                     catch (IOException ex)
                     {
-                        ex.ToString();
+                        LogMessage("Error ImageLogProc", ex);
                     }
                     break;
             }
@@ -820,19 +814,18 @@ namespace SupremaServer
                                     // fingerPrints is reused for each user. Each row stores a
                                     // Copy(), so rows do not share one table. When getFingerPrints
                                     // is false, every row gets a copy of the empty table created
-                                    // above.
-                                    fingerPrints = GetUserTemplates(handle, deviceType, readed[i].userID, readed[i].numOfFinger);
+                                    // above. A user whose templates can't be read gets no fingers.
+                                    fingerPrints = GetUserTemplates(handle, deviceType, readed[i].userID, readed[i].numOfFinger) ?? AccessUtils.AccessUtils.GenerateFingerTable();
                                 }
 
                                 int admin = 0;
-                                // securityLevel 0xF1 maps to privilege 0 and 0xF0 maps to 1, the
-                                // reverse of the adminLevel mapping used for type 0 at enroll. Any
-                                // other value gives 0.
-                                if (readed[i].securityLevel == 0xF1)
+                                // adminLevel holds the privilege as PerformSetUserInfo writes it
+                                // for this header: 0 or 1. Any other value gives 0.
+                                if (readed[i].adminLevel == 0)
                                 {
                                     admin = 0;
                                 }
-                                else if (readed[i].securityLevel == 0xF0)
+                                else if (readed[i].adminLevel == 1)
                                 {
                                     admin = 1;
                                 }
@@ -1016,14 +1009,14 @@ namespace SupremaServer
                     catch { cardCustomID = 1; }
 
 
-                    // The privilege column holds the raw securityLevel here, with no 0/1 mapping.
+                    // The privilege column holds the raw adminLevel here, with no 0/1 mapping.
                     // The password column is left empty. This row has one more trailing DataTable
                     // than the rows built in BuildAllUserInfoTable.
                     userInformation.Rows.Add(new object[] {  
                                          readed.userID,
                                          "",        // name
                                          "",      // password
-                                         (int)readed.securityLevel,     // privilege
+                                         (int)readed.adminLevel,     // privilege
                                          true,  // enable
                                          readed.cardID.ToString(),              // cardnumber
                                          fingerPrints.Copy(),
@@ -1194,11 +1187,8 @@ namespace SupremaServer
                 {
                     // The interval is in milliseconds. For example, delay 5 gives 5000.
                     System.Timers.Timer delayTime = new System.Timers.Timer((int)(delay * 1000));
-                    delayTime.Elapsed += new System.Timers.ElapsedEventHandler(delayTime_Elapsed);
-                    // Only one pending relock is stored. A second unlock before the first timer
-                    // fires replaces the handle, so both timers relock the later door and the
-                    // first one then clears _handleTimer.
-                    _handleTimer = handle;
+                    // Each timer relocks the door of its own handle.
+                    delayTime.Elapsed += (sender, e) => delayTime_Elapsed(sender, e, handle);
                     try
                     {
                         // This is the same call as in delayTime_Elapsed with true instead of
@@ -1225,20 +1215,19 @@ namespace SupremaServer
             }
         }
 
-        private void delayTime_Elapsed(object sender, ElapsedEventArgs e)
+        private void delayTime_Elapsed(object sender, ElapsedEventArgs e, int handleTimer)
         {
             System.Timers.Timer delayTime = (System.Timers.Timer)sender;
             // Stopping the timer on its first tick makes it fire once.
             delayTime.Stop();
-            if(_handleTimer != -1)
+            if(handleTimer != -1)
             {
-                int _res = BSSDK.BS_DoorControl(_handleTimer, 2, false);
+                int _res = BSSDK.BS_DoorControl(handleTimer, 2, false);
                 if(_res != BSSDK.BS_SUCCESS)
                 {
                     LogMessage("Error BS_RelayControlEx or BS_ReadNextLog: " + _res);
                 }
             }
-            _handleTimer = -1;
         }
 
         /// <summary>

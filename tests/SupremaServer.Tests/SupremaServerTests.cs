@@ -178,10 +178,11 @@ namespace SupremaServer.Tests
             using (Terminal terminal = new Terminal(2))
             using (Terminal extended = new Terminal(3, 4))
             {
-                Assert.True(server.PerformSetUserInfo(terminal.Ip, 5, "Ann", 1234, true, 0, 777, 3, Templates(3), 1, 3));
+                Assert.True(server.PerformSetUserInfo(terminal.Ip, 5, "Ann", 1234, true, 1, 777, 3, Templates(3), 1, 3));
                 Assert.Equal("user 5 2 FFFFFF03", terminal.Expect("user "));
                 DataRow row = server.BuildAllUserInfoTable(terminal.Ip, false).Rows[0];
                 Assert.Equal("1234", row["Password"]);
+                Assert.Equal(1, row["Privilege"]);
                 Assert.Equal("777", row["CardNumber"]);
 
                 Assert.False(server.PerformSetUserInfo(extended.Ip, 5, "Ann", 1234, true, 0, 777, 1, Templates(1), 1, 3));
@@ -241,6 +242,7 @@ namespace SupremaServer.Tests
                 Enroll(terminal, 5);
                 DataRow row = server.ReadUser(terminal.Ip, 5).Rows[0];
                 Assert.Equal(5u, row["EnrollNumber"]);
+                Assert.Equal(0, row["Privilege"]);
                 Assert.Equal(Templates(1), ((DataTable)row["FingerPrints"]).Rows[0]["Template"]);
 
                 Assert.Empty(server.ReadUser(terminal.Ip, 6).Rows);
@@ -330,12 +332,17 @@ namespace SupremaServer.Tests
         public void UnlockDoorRelocksAfterDelay()
         {
             using (Terminal terminal = new Terminal(2))
+            using (Terminal later = new Terminal(3))
             {
                 Assert.True(server.UnlockDoor(terminal.Ip, 1, 0));
+                Assert.True(server.UnlockDoor(later.Ip, 2, 0));
                 Stopwatch watch = Stopwatch.StartNew();
                 Assert.Equal("door 2 open", terminal.Expect("door"));
                 Assert.Equal("door 2 closed", terminal.Expect("door"));
                 Assert.InRange(watch.ElapsedMilliseconds, 800, 3000);
+                Assert.Equal("door 2 open", later.Expect("door"));
+                Assert.Equal("door 2 closed", later.Expect("door"));
+                Assert.InRange(watch.ElapsedMilliseconds, 1800, 4000);
             }
             Assert.False(server.UnlockDoor(Unknown, 1, 0));
         }
