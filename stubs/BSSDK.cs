@@ -18,7 +18,7 @@ namespace SupremaServer
     /// <summary>
     /// Stand-in for the terminal SDK. A terminal is a TCP client whose first line is
     /// "deviceID deviceType MAC firmware"; the device record it gets here holds its users, log,
-    /// configs, schedules, groups, clock, door and the cards and scans it is waiting to hand on.
+    /// configs, schedules, groups and the cards and scans it is waiting to hand on.
     /// </summary>
     public class BSSDK
     {
@@ -244,7 +244,6 @@ namespace SupremaServer
         static BS_ImageLogProc imageLogCallback;
         static BS_RequestUserInfoProc requestUserInfoCallback;
         static BS_RequestMatchingProc requestMatchingCallback;
-        static bool synchronousOperation;
 
         static readonly Dictionary<int, Device> devices = new Dictionary<int, Device>();
         static TcpListener server;
@@ -315,11 +314,10 @@ namespace SupremaServer
         }
 
         /// <summary>
-        /// Keeps the flag. Every call here runs to its end before it returns, whatever its value.
+        /// Every call here runs to its end before it returns, whatever the flag.
         /// </summary>
         public static int BS_SetSynchronousOperation(bool synchronous)
         {
-            synchronousOperation = synchronous;
             return BS_SUCCESS;
         }
 
@@ -736,10 +734,6 @@ namespace SupremaServer
             {
                 return BS_ERROR;
             }
-            lock (device)
-            {
-                device.time = timestamp;
-            }
             return device.Send("time " + timestamp);
         }
 
@@ -749,10 +743,6 @@ namespace SupremaServer
             if (device == null)
             {
                 return BS_ERROR;
-            }
-            lock (device)
-            {
-                device.doors[door] = open;
             }
             return device.Send("door " + door + (open ? " open" : " closed"));
         }
@@ -943,8 +933,6 @@ namespace SupremaServer
             public readonly Dictionary<int, byte[]> configs = new Dictionary<int, byte[]>();
             public readonly Dictionary<int, BSTimeScheduleEx> schedules = new Dictionary<int, BSTimeScheduleEx>();
             public readonly Dictionary<int, BSAccessGroupEx> groups = new Dictionary<int, BSAccessGroupEx>();
-            public int time;
-            public readonly Dictionary<int, bool> doors = new Dictionary<int, bool>();
             public readonly Queue<uint[]> cards = new Queue<uint[]>();
             public readonly Queue<byte[]> scans = new Queue<byte[]>();
 
