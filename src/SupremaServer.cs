@@ -1220,10 +1220,13 @@ namespace SupremaServer
             System.Timers.Timer delayTime = (System.Timers.Timer)sender;
             // Stopping the timer on its first tick makes it fire once.
             delayTime.Stop();
-            int _res = BSSDK.BS_DoorControl(handleTimer, 2, false);
-            if(_res != BSSDK.BS_SUCCESS)
+            if(handleTimer != -1)
             {
-                LogMessage("Error BS_RelayControlEx or BS_ReadNextLog: " + _res);
+                int _res = BSSDK.BS_DoorControl(handleTimer, 2, false);
+                if(_res != BSSDK.BS_SUCCESS)
+                {
+                    LogMessage("Error BS_RelayControlEx or BS_ReadNextLog: " + _res);
+                }
             }
         }
 
