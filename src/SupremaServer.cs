@@ -1220,13 +1220,10 @@ namespace SupremaServer
             System.Timers.Timer delayTime = (System.Timers.Timer)sender;
             // Stopping the timer on its first tick makes it fire once.
             delayTime.Stop();
-            if(handleTimer != -1)
+            int _res = BSSDK.BS_DoorControl(handleTimer, 2, false);
+            if(_res != BSSDK.BS_SUCCESS)
             {
-                int _res = BSSDK.BS_DoorControl(handleTimer, 2, false);
-                if(_res != BSSDK.BS_SUCCESS)
-                {
-                    LogMessage("Error BS_RelayControlEx or BS_ReadNextLog: " + _res);
-                }
+                LogMessage("Error BS_RelayControlEx or BS_ReadNextLog: " + _res);
             }
         }
 
