@@ -537,7 +537,7 @@ namespace SupremaServer
                 }
 
                 int result = -1;
-                int position = 0;
+                int checksum = 0;
 
                 // The user header has room for two finger checksums, so more fingers are cut down
                 // to NUMBER_OF_SCANS.
@@ -568,14 +568,14 @@ namespace SupremaServer
                         userHdr.numOfFinger = (ushort)numberOfFingers;
                         for (int i = 0; i < numberOfFingers; i++)
                         {
-                            position = 0;
+                            checksum = 0;
                             // The checksum for finger i is the plain byte sum of its 768-byte
                             // block (two scans), truncated to 16 bits. For example, a block that
                             // sums to 70000 is stored as 4464. The loop stops at the end of the
                             // array, so a short array gives a partial sum.
                             for (int j = i * TEMPLATE_SIZE * 2; j < (i + 1) * TEMPLATE_SIZE * 2 && j < templates.Length; j++)
-                                position += templates[j];
-                            userHdr.fingerChecksum[i] = (ushort)position;
+                                checksum += templates[j];
+                            userHdr.fingerChecksum[i] = (ushort)checksum;
                         }
 
                         try
@@ -649,10 +649,10 @@ namespace SupremaServer
                         userHdrEx.numOfFinger = (ushort)numberOfFingers;
                         for (int i = 0; i < numberOfFingers; i++)
                         {
-                            position = 0;
+                            checksum = 0;
                             for (int j = i * TEMPLATE_SIZE * 2; j < (i + 1) * TEMPLATE_SIZE * 2 && j < templates.Length; j++)
-                                position += templates[j];
-                            userHdrEx.checksum[i] = (ushort)position;
+                                checksum += templates[j];
+                            userHdrEx.checksum[i] = (ushort)checksum;
                         }
 
                         String nameSecond = name;
@@ -923,12 +923,12 @@ namespace SupremaServer
                         return null;
                     }
 
-                    for (int scan = 0; scan < numberOfFingers; scan++)
+                    for (int finger = 0; finger < numberOfFingers; finger++)
                     {
                         // Finger n takes bytes n×768 through n×768+767 of the combined buffer.
                         // Clone() gives each row its own array, because templatesSingle is reused.
-                        Buffer.BlockCopy(templates, scan * TEMPLATE_SIZE * 2, templatesSingle, 0, TEMPLATE_SIZE * NUMBER_OF_SCANS);
-                        fingerPrints.Rows.Add(new Object[] { scan, string.Empty, TEMPLATE_SIZE * NUMBER_OF_SCANS, templatesSingle.Clone() });
+                        Buffer.BlockCopy(templates, finger * TEMPLATE_SIZE * 2, templatesSingle, 0, TEMPLATE_SIZE * NUMBER_OF_SCANS);
+                        fingerPrints.Rows.Add(new Object[] { finger, string.Empty, TEMPLATE_SIZE * NUMBER_OF_SCANS, templatesSingle.Clone() });
                     }
 
                     Marshal.FreeHGlobal(beUserHdrTemp);
