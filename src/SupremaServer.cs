@@ -310,8 +310,8 @@ namespace SupremaServer
                         // The image bytes start right after the header, at offset
                         // SizeOf(BSImageLogHdr).
                         Marshal.Copy(newImageData, Marshal.SizeOf(typeof(BSSDK.BSImageLogHdr)), imagedata, (int)header.imageSize);
-                        byte[] iD = new byte[header.imageSize];
-                        Marshal.Copy(imagedata, iD, 0, (int)header.imageSize);
+                        byte[] image = new byte[header.imageSize];
+                        Marshal.Copy(imagedata, image, 0, (int)header.imageSize);
                         Marshal.FreeHGlobal(ptr);
                         Marshal.FreeHGlobal(imagedata);
 
@@ -323,7 +323,7 @@ namespace SupremaServer
                         fileName += header.eventType.ToString() + "_";
                         fileName += header.eventTime.ToString() + ".jpg";
                         using FileStream fw = new FileStream(fileName, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                        fw.Write(iD, 0, (int)header.imageSize);
+                        fw.Write(image, 0, (int)header.imageSize);
                         fw.Close();
                     }
                     catch (IOException ex)
@@ -790,13 +790,13 @@ namespace SupremaServer
                         // Buffer for _numOfUser headers laid out back to back. The next call may
                         // lower _numOfUser to the number actually returned.
                         var readed = new BSSDK.BEUserHdr[_numOfUser];
-                        var tmpUserHdrEx1 = Marshal.AllocHGlobal(_numOfUser * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)));
-                        result = BSSDK.BS_GetAllUserInfoBEPlus(handle, tmpUserHdrEx1, ref _numOfUser);
+                        var tmpUserHdr = Marshal.AllocHGlobal(_numOfUser * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)));
+                        result = BSSDK.BS_GetAllUserInfoBEPlus(handle, tmpUserHdr, ref _numOfUser);
                         // BS_ERR_NOT_FOUND is accepted like success, so a device with no users
                         // gives an empty table instead of an error.
                         if (!(result == BSSDK.BS_SUCCESS || result == BSSDK.BS_ERR_NOT_FOUND))
                         {
-                            Marshal.FreeHGlobal(tmpUserHdrEx1);
+                            Marshal.FreeHGlobal(tmpUserHdr);
                             LogMessage("Error BS_GetAllUserInfoBEPlus, result: " + result);
                             return userInformation;
                         }
@@ -807,7 +807,7 @@ namespace SupremaServer
                             {
                                 // Header i is read at offset i × SizeOf(BEUserHdr) from the start
                                 // of the buffer.
-                                readed[i] = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(tmpUserHdrEx1.ToInt64() + (i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)))), typeof(BSSDK.BEUserHdr));
+                                readed[i] = (BSSDK.BEUserHdr)Marshal.PtrToStructure(new IntPtr(tmpUserHdr.ToInt64() + (i * Marshal.SizeOf(typeof(BSSDK.BEUserHdr)))), typeof(BSSDK.BEUserHdr));
 
                                 if (getFingerPrints)
                                 {
@@ -866,7 +866,7 @@ namespace SupremaServer
                         }
                         // The buffer is freed after the loop, and also when an exception inside
                         // the loop is caught.
-                        Marshal.FreeHGlobal(tmpUserHdrEx1);
+                        Marshal.FreeHGlobal(tmpUserHdr);
                         break;
 
                     case 0:
@@ -1629,19 +1629,19 @@ namespace SupremaServer
                 case 3:
                 case 7:
                 case 12:
-                    IntPtr pSize = Marshal.AllocHGlobal(Marshal.SizeOf(m_SysInfoBEPlus));
+                    IntPtr pConfigData = Marshal.AllocHGlobal(Marshal.SizeOf(m_SysInfoBEPlus));
                     // size stays 0 here, so the SDK is not given the buffer length on this path.
-                    int _res = BSSDK.BS_ReadConfig(handle, 81, ref size, pSize);
+                    int _res = BSSDK.BS_ReadConfig(handle, 81, ref size, pConfigData);
                     if (_res != BSSDK.BS_SUCCESS)
                     {
                         LogMessage("Suprema BS_ReadConfig result: " + _res);
-                        Marshal.FreeHGlobal(pSize);
+                        Marshal.FreeHGlobal(pConfigData);
                         return "";
                     }
                     else
                     {
-                        m_SysInfoBEPlus = (BSSDK.BESysInfoData)Marshal.PtrToStructure(pSize, typeof(BSSDK.BESysInfoData));
-                        Marshal.FreeHGlobal(pSize);
+                        m_SysInfoBEPlus = (BSSDK.BESysInfoData)Marshal.PtrToStructure(pConfigData, typeof(BSSDK.BESysInfoData));
+                        Marshal.FreeHGlobal(pConfigData);
                         /****************************************************************************/
                         /* Get Device information                                                   */
                         /****************************************************************************/
@@ -1658,20 +1658,20 @@ namespace SupremaServer
                     }
 
                 case 2:
-                    pSize = Marshal.AllocHGlobal(Marshal.SizeOf(m_SysInfoBLN));
+                    pConfigData = Marshal.AllocHGlobal(Marshal.SizeOf(m_SysInfoBLN));
                     // For type 2 the buffer length is passed in size before the read.
                     size = Marshal.SizeOf(m_SysInfoBLN);
-                    _res = BSSDK.BS_ReadConfig(handle, 113, ref size, pSize);
+                    _res = BSSDK.BS_ReadConfig(handle, 113, ref size, pConfigData);
                     if (_res != BSSDK.BS_SUCCESS)
                     {
                         LogMessage("Suprema BS_ReadConfig result: " + _res);
-                        Marshal.FreeHGlobal(pSize);
+                        Marshal.FreeHGlobal(pConfigData);
                         return "";
                     }
                     else
                     {
-                        m_SysInfoBLN = (BSSDK.BESysInfoDataBLN)Marshal.PtrToStructure(pSize, typeof(BSSDK.BESysInfoDataBLN));
-                        Marshal.FreeHGlobal(pSize);
+                        m_SysInfoBLN = (BSSDK.BESysInfoDataBLN)Marshal.PtrToStructure(pConfigData, typeof(BSSDK.BESysInfoDataBLN));
+                        Marshal.FreeHGlobal(pConfigData);
                         /****************************************************************************/
                         /* Get Device information                                                   */
                         /****************************************************************************/
@@ -1690,18 +1690,18 @@ namespace SupremaServer
                 case 5:
                 case 6:
                 case 10:
-                    pSize = Marshal.AllocHGlobal(Marshal.SizeOf(m_SysInfoBST));
-                    _res = BSSDK.BS_ReadConfig(handle, 65, ref size, pSize);
+                    pConfigData = Marshal.AllocHGlobal(Marshal.SizeOf(m_SysInfoBST));
+                    _res = BSSDK.BS_ReadConfig(handle, 65, ref size, pConfigData);
                     if (_res != BSSDK.BS_SUCCESS)
                     {
                         LogMessage("Suprema BS_ReadConfig result: " + _res);
-                        Marshal.FreeHGlobal(pSize);
+                        Marshal.FreeHGlobal(pConfigData);
                         return "";
                     }
                     else
                     {
-                        m_SysInfoBST = (BSSDK.BSSysInfoConfig)Marshal.PtrToStructure(pSize, typeof(BSSDK.BSSysInfoConfig));
-                        Marshal.FreeHGlobal(pSize);
+                        m_SysInfoBST = (BSSDK.BSSysInfoConfig)Marshal.PtrToStructure(pConfigData, typeof(BSSDK.BSSysInfoConfig));
+                        Marshal.FreeHGlobal(pConfigData);
                         /****************************************************************************/
                         /* Get Device information                                                   */
                         /****************************************************************************/
@@ -1743,18 +1743,18 @@ namespace SupremaServer
                 case 3:
                 case 7:
                 case 12:
-                    IntPtr pSize = Marshal.AllocHGlobal(Marshal.SizeOf(m_ConfigBEPlus));
-                    int _res = BSSDK.BS_ReadConfig(handle, 80, ref size, pSize);
+                    IntPtr pConfigData = Marshal.AllocHGlobal(Marshal.SizeOf(m_ConfigBEPlus));
+                    int _res = BSSDK.BS_ReadConfig(handle, 80, ref size, pConfigData);
                     if (_res != BSSDK.BS_SUCCESS)
                     {
                         LogMessage("Suprema BS_ReadConfig result: " + _res);
-                        Marshal.FreeHGlobal(pSize);
+                        Marshal.FreeHGlobal(pConfigData);
                         return "";
                     }
                     else
                     {
-                        m_ConfigBEPlus = (BSSDK.BEConfigData)Marshal.PtrToStructure(pSize, typeof(BSSDK.BEConfigData));
-                        Marshal.FreeHGlobal(pSize);
+                        m_ConfigBEPlus = (BSSDK.BEConfigData)Marshal.PtrToStructure(pConfigData, typeof(BSSDK.BEConfigData));
+                        Marshal.FreeHGlobal(pConfigData);
                         /****************************************************************************/
                         /* IP Card information                                                   */
                         /****************************************************************************/
@@ -1775,19 +1775,19 @@ namespace SupremaServer
                     }
 
                 case 2:
-                    pSize = Marshal.AllocHGlobal(Marshal.SizeOf(m_ConfigBLN));
+                    pConfigData = Marshal.AllocHGlobal(Marshal.SizeOf(m_ConfigBLN));
                     size = Marshal.SizeOf(m_ConfigBLN);
-                    _res = BSSDK.BS_ReadConfig(handle, 112, ref size, pSize);
+                    _res = BSSDK.BS_ReadConfig(handle, 112, ref size, pConfigData);
                     if (_res != BSSDK.BS_SUCCESS)
                     {
                         LogMessage("Suprema BS_ReadConfig result: " + _res);
-                        Marshal.FreeHGlobal(pSize);
+                        Marshal.FreeHGlobal(pConfigData);
                         return "";
                     }
                     else
                     {
-                        m_ConfigBLN = (BSSDK.BEConfigDataBLN)Marshal.PtrToStructure(pSize, typeof(BSSDK.BEConfigDataBLN));
-                        Marshal.FreeHGlobal(pSize);
+                        m_ConfigBLN = (BSSDK.BEConfigDataBLN)Marshal.PtrToStructure(pConfigData, typeof(BSSDK.BEConfigDataBLN));
+                        Marshal.FreeHGlobal(pConfigData);
                         /****************************************************************************/
                         /* IP Card information                                                   */
                         /****************************************************************************/
@@ -1810,18 +1810,18 @@ namespace SupremaServer
                 case 5:
                 case 6:
                 case 10:
-                    pSize = Marshal.AllocHGlobal(Marshal.SizeOf(m_ConfigBST));
-                    _res = BSSDK.BS_ReadConfig(handle, 16, ref size, pSize);
+                    pConfigData = Marshal.AllocHGlobal(Marshal.SizeOf(m_ConfigBST));
+                    _res = BSSDK.BS_ReadConfig(handle, 16, ref size, pConfigData);
                     if (_res != BSSDK.BS_SUCCESS)
                     {
                         LogMessage("Suprema BS_ReadConfig result: " + _res);
-                        Marshal.FreeHGlobal(pSize);
+                        Marshal.FreeHGlobal(pConfigData);
                         return "";
                     }
                     else
                     {
-                        m_ConfigBST = (BSSDK.BSIPConfig)Marshal.PtrToStructure(pSize, typeof(BSSDK.BSIPConfig));
-                        Marshal.FreeHGlobal(pSize);
+                        m_ConfigBST = (BSSDK.BSIPConfig)Marshal.PtrToStructure(pConfigData, typeof(BSSDK.BSIPConfig));
+                        Marshal.FreeHGlobal(pConfigData);
                         /****************************************************************************/
                         /* IP Card information                                                   */
                         /****************************************************************************/
