@@ -551,7 +551,7 @@ namespace SupremaServer
                 // with a buffer.
                 if (templates.Length == 0)
                 {
-                    templates = new byte[TEMPLATE_SIZE * 2];
+                    templates = new byte[TEMPLATE_SIZE * NUMBER_OF_SCANS];
                 }
 
                 switch (deviceType)
@@ -573,7 +573,7 @@ namespace SupremaServer
                             // block (two scans), truncated to 16 bits. For example, a block that
                             // sums to 70000 is stored as 4464. The loop stops at the end of the
                             // array, so a short array gives a partial sum.
-                            for (int j = i * TEMPLATE_SIZE * 2; j < (i + 1) * TEMPLATE_SIZE * 2 && j < templates.Length; j++)
+                            for (int j = i * TEMPLATE_SIZE * NUMBER_OF_SCANS; j < (i + 1) * TEMPLATE_SIZE * NUMBER_OF_SCANS && j < templates.Length; j++)
                                 checksum += templates[j];
                             userHdr.fingerChecksum[i] = (ushort)checksum;
                         }
@@ -650,7 +650,7 @@ namespace SupremaServer
                         for (int i = 0; i < numberOfFingers; i++)
                         {
                             checksum = 0;
-                            for (int j = i * TEMPLATE_SIZE * 2; j < (i + 1) * TEMPLATE_SIZE * 2 && j < templates.Length; j++)
+                            for (int j = i * TEMPLATE_SIZE * NUMBER_OF_SCANS; j < (i + 1) * TEMPLATE_SIZE * NUMBER_OF_SCANS && j < templates.Length; j++)
                                 checksum += templates[j];
                             userHdrEx.checksum[i] = (ushort)checksum;
                         }
@@ -927,7 +927,7 @@ namespace SupremaServer
                     {
                         // Finger n takes bytes n×768 through n×768+767 of the combined buffer.
                         // Clone() gives each row its own array, because templatesSingle is reused.
-                        Buffer.BlockCopy(templates, finger * TEMPLATE_SIZE * 2, templatesSingle, 0, TEMPLATE_SIZE * NUMBER_OF_SCANS);
+                        Buffer.BlockCopy(templates, finger * TEMPLATE_SIZE * NUMBER_OF_SCANS, templatesSingle, 0, TEMPLATE_SIZE * NUMBER_OF_SCANS);
                         fingerPrints.Rows.Add(new Object[] { finger, string.Empty, TEMPLATE_SIZE * NUMBER_OF_SCANS, templatesSingle.Clone() });
                     }
 
@@ -997,7 +997,7 @@ namespace SupremaServer
 
                     for (int j = 0; j < readed.numOfFinger; j++)
                     {
-                        Buffer.BlockCopy(templates, j * TEMPLATE_SIZE * 2, templatesSingle, 0, TEMPLATE_SIZE * NUMBER_OF_SCANS);
+                        Buffer.BlockCopy(templates, j * TEMPLATE_SIZE * NUMBER_OF_SCANS, templatesSingle, 0, TEMPLATE_SIZE * NUMBER_OF_SCANS);
                         fingerPrints.Rows.Add(new Object[] { j, string.Empty, TEMPLATE_SIZE * NUMBER_OF_SCANS, templatesSingle.Clone() });
                     }
 
