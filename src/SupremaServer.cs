@@ -655,14 +655,12 @@ namespace SupremaServer
                             userHdrEx.checksum[i] = (ushort)checksum;
                         }
 
-                        String nameSecond = name;
                         // The name is encoded as ASCII into a 33-byte field.
-                        Byte[] nameGood = Encoding.ASCII.GetBytes(nameSecond);
+                        Byte[] nameGood = Encoding.ASCII.GetBytes(name);
                         System.Buffer.BlockCopy(nameGood, 0, userHdrEx.name, 0, nameGood.Length);
 
-                        String passwordSecond = password.ToString();
                         userHdrEx.password = new byte[17];
-                        Byte[] passBytes = Encoding.ASCII.GetBytes(passwordSecond);
+                        Byte[] passBytes = Encoding.ASCII.GetBytes(password.ToString());
                         System.Buffer.BlockCopy(passBytes, 0, userHdrEx.password, 0, passBytes.Length);
 
 
@@ -1186,7 +1184,7 @@ namespace SupremaServer
                 if(delay > 0)
                 {
                     // The interval is in milliseconds. For example, delay 5 gives 5000.
-                    System.Timers.Timer delayTime = new System.Timers.Timer((int)(delay * 1000));
+                    System.Timers.Timer delayTime = new System.Timers.Timer(delay * 1000);
                     // Each timer relocks the door of its own handle.
                     delayTime.Elapsed += (sender, e) => delayTime_Elapsed(sender, e, handle);
                     try
